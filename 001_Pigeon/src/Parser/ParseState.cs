@@ -1,0 +1,9 @@
+namespace Pigeon.Parser {
+	enum ParseState {
+		Request,
+		Headers,
+		Error,
+		Body,
+		Done
+	}
+}
