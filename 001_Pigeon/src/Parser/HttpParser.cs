@@ -43,6 +43,7 @@ namespace Pigeon.Parser {
 				return;
 
 			state = ParseState.Request;
+			chunked = false;
 			while (Next())
 				;
 		}
