@@ -209,11 +209,14 @@ namespace BelbeDex.Management
 					}
 					catch (WaitHandleCannotBeOpenedException)
 					{ }
+					catch (SemaphoreFullException)
+					{ }
 
 					// Wait for exit
 					if (!Proc.WaitForExit(_Config.ShutdownTimeout))
 					{
 						Proc.Kill();
+						Proc.WaitForExit();
 					}
 
 					isRunning = !Proc.HasExited;
