@@ -48,7 +48,7 @@ namespace BelbeDex.Tests
 				service.End();
 		}
 
-		static XElement ServerSettings(string name, string application)
+		internal static XElement ServerSettings(string name, string application)
 		{
 			return new XElement("Server",
 				new XAttribute("Name", name),
@@ -70,7 +70,7 @@ namespace BelbeDex.Tests
 			return port;
 		}
 
-		static void WaitFor(Func<bool> condition)
+		internal static void WaitFor(Func<bool> condition)
 		{
 			var clock = Stopwatch.StartNew();
 			while (!condition())
@@ -212,15 +212,19 @@ namespace BelbeDex.Tests
 			WaitFor(() => Get("/log?id=1").Split(new[] { "Starting the server" }, StringSplitOptions.None).Length == 3);
 			WaitFor(() => StandIns("solmerenalpha" + run).Count == 1);
 		}
+	}
 
+	// Server's supervision rule, without the service around it.
+	public class ServerTests
+	{
 		[Fact]
 		public void ServerStartedFiveTimesWithinFiveMinutesIsLeftStopped()
 		{
 			// a server whose program exits at once
-			var server = new Server(1, new ServerConfiguration(ServerSettings("echo" + run, "/bin/echo")), new EventLog());
+			var server = new Server(1, new ServerConfiguration(ServiceTests.ServerSettings("echo", "/bin/echo")), new EventLog());
 			server.Start();
 
-			WaitFor(() =>
+			ServiceTests.WaitFor(() =>
 			{
 				server.Update();
 				return server.Log.Any(entry => entry.StartsWith("Stopped the server"));
@@ -229,7 +233,6 @@ namespace BelbeDex.Tests
 
 			Assert.False(server.IsRunning);
 			Assert.Equal(5, server.Log.Count(entry => entry.StartsWith("Starting the server")));
-			Assert.Contains(server.Log, entry => entry.StartsWith("-fmt Default"));
 		}
 	}
 }

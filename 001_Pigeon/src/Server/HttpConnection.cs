@@ -98,7 +98,6 @@ namespace Pigeon.Server {
 
 		void OnParserRequest(object sender, RequestEventArgs e) {
 			request = new ServerRequest(this);
-			body = null;
 			request.Method = e.Method;
 			request.HttpVersion = e.HttpVersion;
 
