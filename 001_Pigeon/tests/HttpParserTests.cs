@@ -90,6 +90,22 @@ namespace Pigeon.Tests {
 		}
 
 		[Fact]
+		public void ParsesBodiesThatFollowLineBreaksOfEveryKind() {
+			// a body that begins with a space right after the blank line
+			var parser = new HttpParser();
+			var events = Record(parser);
+			parser.Input("POST /a HTTP/1.1\r\nContent-Length: 3\r\n\r\n ok");
+			Assert.Equal(new[] { "request POST /a 1.1", "header Content-Length=3", "headers complete", "body  ok", "completed" }, events);
+
+			// bare line feeds, the chunk's closing one at the start of a new read buffer
+			parser = new HttpParser();
+			events = Record(parser);
+			parser.Input("POST /b HTTP/1.1\nTransfer-Encoding: chunked\n\n5\nhello");
+			parser.Input("\n0\n\n");
+			Assert.Equal(new[] { "body hello", "completed" }, events.GetRange(events.Count - 2, 2));
+		}
+
+		[Fact]
 		public void RaisesErrorForMalformedRequests() {
 			foreach (var input in new[] { "GET /\r\n", "GET / FTP/1.1\r\n", "GET / HTTP/x.1\r\n", "GET / HTTP/1.1 extra\r\n", "GET / HTTP/1.1\r\nno colon\r\n\r\n" }) {
 				var parser = new HttpParser();

@@ -104,7 +104,7 @@ namespace Pigeon.Parser {
 
 			data = data.Slice(next - data.Offset + 1);
 
-			int end = buffer[next - 1] == CarriageReturn ? next - 1 : next;
+			int end = next > start && buffer[next - 1] == CarriageReturn ? next - 1 : next;
 			return new ArraySegment<byte>(buffer, start, end - start);
 		}
 
@@ -185,6 +185,10 @@ namespace Pigeon.Parser {
 
 				length = buf.Count - (offset - buf.Offset + 1);
 				if (length == 0)
+					break;
+
+				// the blank line that ends the headers is never folded
+				if (offset == buf.Offset || (offset == buf.Offset + 1 && buf.Array[buf.Offset] == CarriageReturn))
 					break;
 
 				byte next = buf.Array[offset + 1];
