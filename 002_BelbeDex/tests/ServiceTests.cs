@@ -234,5 +234,17 @@ namespace BelbeDex.Tests
 			Assert.False(server.IsRunning);
 			Assert.Equal(5, server.Log.Count(entry => entry.StartsWith("Starting the server")));
 		}
+
+		[Fact]
+		public void ServerWhoseProgramCannotStartShowsAsStopped()
+		{
+			var server = new Server(1, new ServerConfiguration(ServiceTests.ServerSettings("missing", "/no/such/program")), new EventLog("Application", ".", "belbedex"));
+			server.Start();
+
+			server.Update();
+
+			Assert.False(server.IsRunning);
+			Assert.Equal(-1, server.WorkingSet);
+		}
 	}
 }

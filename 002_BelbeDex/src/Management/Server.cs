@@ -18,6 +18,7 @@ namespace BelbeDex.Management
 		private bool isShutdownPermanently;
 		private bool isShutdown;
 		private Process Proc;
+		private Semaphore semaphore;
 		private List<DateTime> StartupDates;
 		private int _ID;
 		private List<string> _Log;
@@ -73,7 +74,8 @@ namespace BelbeDex.Management
 				// Add the startup date to the list
 				StartupDates.Add(DateTime.Now);
 
-				Log.Add("Starting the server at " + DateTime.Now.ToString());
+				lock (Log)
+					Log.Add("Starting the server at " + DateTime.Now.ToString());
 
 				IServerConfiguration config = this._Config;
 
@@ -97,9 +99,10 @@ namespace BelbeDex.Management
 
 				try
 				{
-					new Semaphore(0, 1, GetSemaphoreName(config));
+					semaphore = new Semaphore(0, 1, GetSemaphoreName(config));
 
 					isRunning = proc.Start();
+					this.Proc = proc;
 
 					PreviousTime = TimeSpan.Zero;
 					LastChecked.Restart();
@@ -114,8 +117,6 @@ namespace BelbeDex.Management
 						EventLogEntryType.Error);
 				}
 
-				this.Proc = proc;
-
 				isShutdown = false;
 			}
 		}
@@ -124,13 +125,15 @@ namespace BelbeDex.Management
 		{
 			Process proc = (Process)sender;
 
-			Log.Add("Process exited at " + proc.ExitTime + " with code " + proc.ExitCode);
+			lock (Log)
+				Log.Add("Process exited at " + proc.ExitTime + " with code " + proc.ExitCode);
 		}
 
 		void proc_OutputDataReceived(object sender, DataReceivedEventArgs e)
 		{
 			if (!string.IsNullOrEmpty(e.Data))
-				Log.Add(e.Data.Replace("\0", "").Trim());
+				lock (Log)
+					Log.Add(e.Data.Replace("\0", "").Trim());
 		}
 
 		public void Stop()
@@ -203,9 +206,8 @@ namespace BelbeDex.Management
 				{
 					try
 					{
-						var sem = Semaphore.OpenExisting(GetSemaphoreName(this.Configuration));
-
-						sem.Release();
+						using (var sem = Semaphore.OpenExisting(GetSemaphoreName(this.Configuration)))
+							sem.Release();
 					}
 					catch (WaitHandleCannotBeOpenedException)
 					{ }
@@ -221,12 +223,16 @@ namespace BelbeDex.Management
 
 					isRunning = !Proc.HasExited;
 				}
+
+				if (semaphore != null)
+					semaphore.Dispose();
 				
 				CpuPercent = -1;
 				LastChecked.Stop();
 				LastChecked.Reset();
 
-				Log.Add("Stopped the server at " + DateTime.Now);
+				lock (Log)
+					Log.Add("Stopped the server at " + DateTime.Now);
 			}
 		}
 

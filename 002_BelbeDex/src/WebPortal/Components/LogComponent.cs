@@ -29,11 +29,15 @@ namespace BelbeDex.WebPortal.Components
 				return;
 			}
 
+			string[] entries;
+			lock (server.Log)
+				entries = server.Log.ToArray();
+
 			Html.Page("Server Log",
 				new XElement("h1", "Server Log"),
 				new XElement("h2", server.ID),
 				new XElement("p",
-					from string entry in server.Log
+					from string entry in entries
 					select new object[] { entry, new XElement("br") }
 					)
 				).Save(request.Output);
