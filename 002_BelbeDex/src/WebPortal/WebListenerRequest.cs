@@ -25,6 +25,7 @@ namespace BelbeDex.WebPortal
 			this.Query = query;
 			this.InputData = input;
 			this.ContentType = type;
+			this.ResponseHeaders = headers;
 			this.context = context;
 		}
 

@@ -42,9 +42,18 @@ namespace BelbeDex.WebPortal
 			NameValueCollection post = new NameValueCollection();
 
 			string input;
-			using (StreamReader sr = new StreamReader(context.Request.InputStream))
+			try
 			{
-				input = sr.ReadToEnd();
+				using (StreamReader sr = new StreamReader(context.Request.InputStream))
+				{
+					input = sr.ReadToEnd();
+				}
+			}
+			catch (Exception ex) when (ex is IOException || ex is HttpListenerException)
+			{
+				// the client went away while sending the request
+				context.Response.Abort();
+				return;
 			}
 
 			if (context.Request.HttpMethod.Equals("post", StringComparison.OrdinalIgnoreCase))
@@ -107,6 +116,8 @@ namespace BelbeDex.WebPortal
 						}
 					}
 					catch (IOException)
+					{ }
+					catch (ObjectDisposedException)
 					{ }
 				}
 
