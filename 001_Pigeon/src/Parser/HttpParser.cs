@@ -97,7 +97,7 @@ namespace Pigeon.Parser {
 			var buffer = data.Array;
 			var start = data.Offset;
 
-			int next = Array.IndexOf(buffer, (byte)'\n', start, data.Count);
+			int next = Array.IndexOf(buffer, LineFeed, start, data.Count);
 			if (next == -1) {
 				return null;
 			}
@@ -178,7 +178,7 @@ namespace Pigeon.Parser {
 
 			// multi-line headers (continuation)
 			while (true) {
-				offset = Array.IndexOf(buf.Array, (byte)'\n', offset, length);
+				offset = Array.IndexOf(buf.Array, LineFeed, offset, length);
 				if (offset == -1) {
 					return false;
 				}
@@ -232,7 +232,7 @@ namespace Pigeon.Parser {
 			int length = header.Offset + header.Count;
 
 			// find first ':'
-			int colon = Array.IndexOf(buf, (byte)':', offset, header.Count);
+			int colon = Array.IndexOf(buf, Colon, offset, header.Count);
 			if (colon == -1)
 				return ParseError();
 
