@@ -315,16 +315,16 @@ namespace Pigeon.Parser {
 				return true;
 			}
 
-			int length32 = Math.Min(contentLength, data.Count);
-			if (length32 == 0)
+			int count = Math.Min(contentLength, data.Count);
+			if (count == 0)
 				return false;
 
-			var result = data.Slice(0, length32);
+			var result = data.Slice(0, count);
 
-			data = data.Slice(length32);
+			data = data.Slice(count);
 			OnBodyData(new DataEventArgs(result));
 
-			contentLength -= length32;
+			contentLength -= count;
 			return true;
 		}
 		private bool ParseError() {
@@ -377,28 +377,28 @@ namespace Pigeon.Parser {
 
 		// parsing methods
 		static string Token(byte[] buffer, ref int offset, int end) {
-			var offset2 = offset;
-			if (offset2 >= end)
+			var i = offset;
+			if (i >= end)
 				return null;
 
-			var ch = buffer[offset2];
+			var ch = buffer[i];
 			if (ch == Tab || ch == Space)
 				return null;
 
-			offset2++;
-			for (; offset2 < end; offset2++) {
-				ch = buffer[offset2];
+			i++;
+			for (; i < end; i++) {
+				ch = buffer[i];
 				if (ch == Tab || ch == Space) {
 					var start = offset;
-					offset = offset2 + 1;
-					return Encoding.GetString(buffer, start, offset2 - start);
+					offset = i + 1;
+					return Encoding.GetString(buffer, start, i - start);
 				}
 			}
 
-			offset2 = offset;
+			i = offset;
 			offset = end;
 
-			return Encoding.GetString(buffer, offset2, end - offset2);
+			return Encoding.GetString(buffer, i, end - i);
 		}
 
 		static void EatWhitespace(byte[] buffer, ref int offset, int end) {
@@ -465,15 +465,15 @@ namespace Pigeon.Parser {
 		}
 
 		static int Number(byte[] buffer, ref int offset, int end) {
-			int a = offset;
-			while (a < end && IsNumber(buffer[a]))
-				a++;
+			int i = offset;
+			while (i < end && IsNumber(buffer[i]))
+				i++;
 
 			int result;
-			if (!Int32.TryParse(Encoding.GetString(buffer, offset, a - offset), NumberStyles.None, CultureInfo.InvariantCulture, out result))
+			if (!Int32.TryParse(Encoding.GetString(buffer, offset, i - offset), NumberStyles.None, CultureInfo.InvariantCulture, out result))
 				return -1;
 
-			offset = a;
+			offset = i;
 			return result;
 		}
 
