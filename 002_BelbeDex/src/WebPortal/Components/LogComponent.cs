@@ -18,7 +18,7 @@ namespace BelbeDex.WebPortal.Components
 			int? id = request.Query["id"].TryToInt();
 
 			var server =
-				(from IServer serv in manager
+				(from serv in manager
 				 where serv.ID == id
 				 select serv).FirstOrDefault();
 
@@ -37,7 +37,7 @@ namespace BelbeDex.WebPortal.Components
 				new XElement("h1", "Server Log"),
 				new XElement("h2", server.ID),
 				new XElement("p",
-					from string entry in entries
+					from entry in entries
 					select new object[] { entry, new XElement("br") }
 					)
 				).Save(request.Output);

@@ -20,9 +20,9 @@ namespace BelbeDex.WebPortal.Components
 				new XElement("h1", "Server Status"),
 				new XElement("table",
 					new XElement("tr",
-						from string heading in new[] { "ID", "Name", "Port", "State", "CPU %", "Memory (MB)", "Peak Memory (MB)", "", "" }
+						from heading in new[] { "ID", "Name", "Port", "State", "CPU %", "Memory (MB)", "Peak Memory (MB)", "", "" }
 						select new XElement("th", heading)),
-					from IServer server in manager
+					from server in manager
 					select new XElement("tr",
 						new XElement("td", server.ID),
 						new XElement("td", server.Configuration.Name),

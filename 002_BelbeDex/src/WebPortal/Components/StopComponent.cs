@@ -15,7 +15,7 @@ namespace BelbeDex.WebPortal.Components
 			int? ID = request.Query["id"].TryToInt();
 
 			var server =
-				(from IServer serv in manager
+				(from serv in manager
 				 where serv.ID == ID
 				 select serv).FirstOrDefault();
 
