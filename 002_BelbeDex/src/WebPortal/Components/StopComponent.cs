@@ -12,11 +12,11 @@ namespace BelbeDex.WebPortal.Components
 
 		public void Process(WebListenerRequest request)
 		{
-			int? ID = request.Query["id"].TryToInt();
+			int? id = request.Query["id"].TryToInt();
 
 			var server =
 				(from serv in manager
-				 where serv.ID == ID
+				 where serv.ID == id
 				 select serv).FirstOrDefault();
 
 			if (server == null)
