@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.ComponentModel.Composition;
@@ -21,7 +22,7 @@ namespace BelbeDex.WebPortal
 		private IEnumerable<Lazy<IWebComponent, IWebComponentConfiguration>> components;
 
 		[Import]
-		private global::System.Diagnostics.EventLog Log;
+		private EventLog Log;
 
 		private HttpListener listener;
 
